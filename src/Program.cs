@@ -39,6 +39,11 @@ class Program
 
     static int Main()
     {
+        AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
+        {
+            WriteError(((Exception)e.ExceptionObject).Message);
+            Environment.Exit(1);
+        };
         using var engine = new SpeechRecognitionEngine();
         engine.LoadGrammar(new DictationGrammar());
 
