@@ -73,6 +73,7 @@ class Program
         engine.RecognizeCompleted += (sender, e) =>
         {
             Debug("Recognition completed");
+            if (e.Error is not null) throw e.Error;
             if (!finalReceived)
             {
                 finalReceived = true;

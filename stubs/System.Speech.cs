@@ -17,7 +17,7 @@ namespace System.Speech.Recognition
     public enum RecognizeMode { Multiple }
     public class DictationGrammar { }
     public record RecognitionResult(string Text, float Confidence);
-    public record RecognitionEventArgs(RecognitionResult Result);
+    public record RecognitionEventArgs(RecognitionResult Result, Exception Error = null);
 
     public class SpeechRecognitionEngine : IDisposable
     {
@@ -25,7 +25,6 @@ namespace System.Speech.Recognition
         [DllImport(Ps)] static extern nint ps_args();
         [DllImport(Ps)] static extern void ps_default_search_args(nint config);
         [DllImport(Ps)] static extern nint ps_init(nint config);
-        [DllImport(Ps)] static extern int ps_free(nint ps);
         [DllImport(Ps)] static extern int ps_start_utt(nint ps);
         [DllImport(Ps)] static extern int ps_process_raw(nint ps, byte[] data, nuint samples, int noSearch, int fullUtt);
         [DllImport(Ps)] static extern int ps_end_utt(nint ps);
@@ -62,19 +61,23 @@ namespace System.Speech.Recognition
             var buffer = new byte[8000];
             RecognitionResult heard = null;
             ps_start_utt(decoder);
-            for (int n; (n = input.ReadAtLeast(buffer, buffer.Length, false)) > 0;)
+            try
             {
-                ps_process_raw(decoder, buffer, (nuint)(n / 2), 0, 0);
-                var result = Hypothesis();
-                if (result is not null && result.Text != heard?.Text)
-                    SpeechHypothesized?.Invoke(this, new(heard = result));
+                for (int n; (n = input.ReadAtLeast(buffer, buffer.Length, false)) > 0;)
+                {
+                    ps_process_raw(decoder, buffer, (nuint)(n / 2), 0, 0);
+                    var result = Hypothesis();
+                    if (result is not null && result.Text != heard?.Text)
+                        SpeechHypothesized?.Invoke(this, new(heard = result));
+                }
             }
+            catch (Exception error) { RecognizeCompleted?.Invoke(this, new(null, error)); return; }
             ps_end_utt(decoder);
             var final = Hypothesis();
             if (final is not null) SpeechRecognized?.Invoke(this, new(final));
             RecognizeCompleted?.Invoke(this, new(final));
         }).Start();
 
-        public void Dispose() => ps_free(decoder);
+        public void Dispose() { }
     }
 }
